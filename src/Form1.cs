@@ -238,21 +238,21 @@ namespace test1pp
         private void MoveFile(string file, ArrayList AttachmentList, string status)
         {
             // The backup folder is created on demand before the first move into it.
-            if (!Directory.Exists(string.Format(@"{0}\{1}", mainpath, backupfolder)))
+            if (!Directory.Exists(Path.Combine(mainpath, backupfolder)))
             {
-                Directory.CreateDirectory(string.Format(@"{0}\{1}", mainpath, backupfolder));
+                Directory.CreateDirectory(Path.Combine(mainpath, backupfolder));
             }
             // The archived name is the prefix, the base name, an underscore, the current ticks and
             // the extension. For example, EMAIL1.txt becomes error_EMAIL1_<ticks>.txt, and the
             // ticks keep repeated names from colliding in the backup folder.
-            System.IO.File.Move(file, string.Format(@"{0}\{1}\{2}{3}_{4}{5}", mainpath, backupfolder, status, Path.GetFileNameWithoutExtension(file), DateTime.Now.Ticks.ToString(), Path.GetExtension(file)));
+            System.IO.File.Move(file, Path.Combine(mainpath, backupfolder, string.Format("{0}{1}_{2}{3}", status, Path.GetFileNameWithoutExtension(file), DateTime.Now.Ticks.ToString(), Path.GetExtension(file))));
 
             //attachments are archived along with the file unless sending failed
             if (status != "error")
             {
                 foreach (string attachment in AttachmentList)
                 {
-                    System.IO.File.Move(attachment, string.Format(@"{0}\{1}\{2}{3}_{4}{5}", mainpath, backupfolder, status, Path.GetFileNameWithoutExtension(attachment), DateTime.Now.Ticks.ToString(), Path.GetExtension(attachment)));
+                    System.IO.File.Move(attachment, Path.Combine(mainpath, backupfolder, string.Format("{0}{1}_{2}{3}", status, Path.GetFileNameWithoutExtension(attachment), DateTime.Now.Ticks.ToString(), Path.GetExtension(attachment))));
                 }
             }
         }
@@ -273,12 +273,12 @@ namespace test1pp
 
             try
             {
-                if (!Directory.Exists(string.Format(@"{0}\{1}", mainpath, "errorlog")))
+                if (!Directory.Exists(Path.Combine(mainpath, "errorlog")))
                 {
-                    Directory.CreateDirectory(string.Format(@"{0}\{1}", mainpath, "errorlog"));
+                    Directory.CreateDirectory(Path.Combine(mainpath, "errorlog"));
                 }
                 // Errors from every day are appended to the single errorlog\log.txt file.
-                StreamWriter sw = new StreamWriter(string.Format(@"{0}\{1}\log", mainpath, "errorlog") + ".txt", true);
+                StreamWriter sw = new StreamWriter(Path.Combine(mainpath, "errorlog", "log.txt"), true);
                 // Format 1 puts the time after the message. Format 0 and any other value put it
                 // first.
                 if (formatType == 0)
