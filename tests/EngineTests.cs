@@ -53,7 +53,6 @@ namespace tests
         }
 
         private ListBox List => form.Controls.OfType<ListBox>().Single();
-        private string Backups => Path.Combine(form.mainpath, form.backupfolder);
         private string Log => File.ReadAllText(Path.Combine(form.mainpath, "errorlog", "log.txt"));
 
         private string Attachment()
@@ -78,7 +77,7 @@ namespace tests
 
         private string[] Archived(string pattern)
         {
-            return Directory.GetFiles(Backups, pattern).Select(Path.GetFileName).ToArray();
+            return Directory.GetFiles(Path.Combine(form.mainpath, form.backupfolder), pattern).Select(Path.GetFileName).ToArray();
         }
 
         [Fact]
