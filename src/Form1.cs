@@ -75,9 +75,11 @@ namespace test1pp
             string[] overWriteFiles = System.IO.Directory.GetFiles(mainpath, "EMAIL*.txt");
             foreach (string currentFile in overWriteFiles)
             {
-                // Only the lists and body are reset for each file. Server, port, credentials, SSL,
-                // sender and subject keep the last value read in this pass unless the next file
-                // sets them again.
+                // Every value is reset for each file, so a key that a file leaves out falls back
+                // to its default and is not taken from the file before it.
+                emailserver = ""; emailport = ""; emailusername = ""; emailpassword = "";
+                usedefaultcredentials = ""; ssl = ""; fromemail = "";
+                Subject = "";
                 ToEmailAddressList.Clear();
                 CCEmailAddressList.Clear();
                 attachmentList.Clear();
@@ -229,8 +231,12 @@ namespace test1pp
                 catch (Exception exc)
                 {
                     // The prefix "error" with no underscore makes MoveFile leave the attachments
-                    // in place. The "error_" prefix used above still archives them.
-                    MoveFile(currentFile.ToString(), attachmentList, "error");
+                    // in place. The "error_" prefix used above still archives them. A file that a
+                    // move above has already archived is not moved again.
+                    if (File.Exists(currentFile))
+                    {
+                        MoveFile(currentFile.ToString(), attachmentList, "error");
+                    }
                     LogToFile(exc.ToString(), 0);
                 }
             }            
@@ -366,6 +372,7 @@ namespace test1pp
                 attachment.Dispose();
             }
             message.Dispose();
+            e_client.Dispose();
 
         }
         #endregion

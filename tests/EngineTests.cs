@@ -158,6 +158,12 @@ namespace tests
             Assert.Equal(2, Archived("error_att_*.txt").Length);
             Assert.Contains("There is no Email (TO) address in this file", Log);
             Assert.Contains("There is no valid subject in this file", Log);
+
+            // An attachment that is not there fails its move after the file is archived: logged.
+            Queue("EMAIL3.txt", smtp.Configuration.Port, "SUBJ: Hello", "ATTACH: " + Path.Combine(work, "missing.txt"));
+            Pass();
+            Assert.Single(Archived("error_EMAIL3_*.txt"));
+            Assert.Contains("FileNotFoundException", Log);
         }
 
         [Fact]
@@ -176,6 +182,14 @@ namespace tests
             Assert.Single(Archived("EMAIL2_*.txt"));
             Assert.Contains("SmtpException", Log);
             Assert.EndsWith("Email sent :EMAIL2.txt", List.Items[0].ToString());
+
+            // Keys left out of a file take their defaults, not the values of another file in the
+            // pass: EMAIL3 goes out from the default sender and EMAIL4 to the closed port 25.
+            Queue("EMAIL3.txt", smtp.Configuration.Port, "TO: you@example.org", "SUBJ: Hello");
+            File.WriteAllLines(Path.Combine(form.mainpath, "EMAIL4.txt"), new[] {
+                "SERVER: 127.0.0.1", "USEDEFAULTCREDENTIALS: false", "FROM: me@example.org", "TO: you@example.org", "SUBJ: Hello" });
+            Pass();
+            Assert.Equal("info@mailer.example", smtp.ReceivedEmail.Single().FromAddress.Address);
         }
 
         [Fact]
