@@ -66,9 +66,9 @@ namespace test1pp
 
             //IMPORTANT: IF THE BELOW DIRECTORY IS MISSING THEN SYSTEM WILL CREATE THE DIRECTORY
             //SO NO NEED TO CREATE IT MANUALLY
-            if (!Directory.Exists(string.Format(@"{0}", mainpath)))
+            if (!Directory.Exists(mainpath))
             {
-                Directory.CreateDirectory(string.Format(@"{0}", mainpath));
+                Directory.CreateDirectory(mainpath);
             }
 
             // Process the list of txt files found in the directory. 
@@ -83,7 +83,6 @@ namespace test1pp
                 ToEmailAddressList.Clear();
                 CCEmailAddressList.Clear();
                 attachmentList.Clear();
-                attachmentList.Clear();
                 Body = "";                
                 try
                 {
@@ -91,7 +90,7 @@ namespace test1pp
                     {
                         //this will loop through all the text file recieved in the email folder
                         //then extract all the requred vairables
-                        string[] lines = System.IO.File.ReadAllLines(currentFile); ;
+                        string[] lines = System.IO.File.ReadAllLines(currentFile);
                         foreach (string line in lines)
                         {
                             //to avoid index out of range, we jsut ignore lines that do not contain ':'
@@ -104,10 +103,6 @@ namespace test1pp
                             // colon right after them, because the Substring offsets below assume
                             // that layout.
                             string type = line.Split(delimiter)[0].Trim();
-                            // Only the text between the first and second colon is kept here, so
-                            // "BODY: at 10:30" gives " at 10". The cases below read from the line
-                            // itself to keep the full "at 10:30".
-                            string value = line.Split(delimiter)[1].Trim();
                             switch (type)
                             {
                                 case "SERVER":
@@ -158,7 +153,7 @@ namespace test1pp
                     if (currentFile.Trim().Length == 0)
                     {
                         LogToFile(currentFile + Environment.NewLine + "File length is 0.", 0);
-                        MoveFile(currentFile.ToString(), attachmentList, "error_");
+                        MoveFile(currentFile, attachmentList, "error_");
                         break;
                     }
                     // A file with no TO line is logged and archived with the "error_" prefix,
@@ -166,14 +161,14 @@ namespace test1pp
                     if (ToEmailAddressList.Count == 0)
                     {
                         LogToFile(currentFile + Environment.NewLine + "There is no Email (TO) address in this file", 0);
-                        MoveFile(currentFile.ToString(), attachmentList, "error_");
+                        MoveFile(currentFile, attachmentList, "error_");
                         break;
                     }
                     // A missing or blank subject is handled the same way as a missing TO line.
                     if (Subject.Trim() == "")
                     {
                         LogToFile(currentFile + Environment.NewLine + "There is no valid subject in this file", 0);
-                        MoveFile(currentFile.ToString(), attachmentList, "error_");
+                        MoveFile(currentFile, attachmentList, "error_");
                         break;
                     }
                     // Any raw line breaks left in the body are turned into HTML breaks, since the
@@ -226,7 +221,7 @@ namespace test1pp
                     {
                         listBox1.Items.RemoveAt(listBox1.Items.Count - 1);
                     }                    
-                    MoveFile(currentFile.ToString(), attachmentList, "");
+                    MoveFile(currentFile, attachmentList, "");
                 }
                 catch (Exception exc)
                 {
@@ -235,7 +230,7 @@ namespace test1pp
                     // move above has already archived is not moved again.
                     if (File.Exists(currentFile))
                     {
-                        MoveFile(currentFile.ToString(), attachmentList, "error");
+                        MoveFile(currentFile, attachmentList, "error");
                     }
                     LogToFile(exc.ToString(), 0);
                 }
@@ -271,11 +266,7 @@ namespace test1pp
                 listBox1.Items.RemoveAt(listBox1.Items.Count - 1);
             }
 
-            var sTime = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString();
-            var tY = DateTime.Now.Year.ToString();
-            var tM = DateTime.Now.Month.ToString();
-            var tD = DateTime.Now.Day.ToString();
-            var sName = tY + tM + tD;
+            var sTime = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString();
 
             try
             {
