@@ -72,8 +72,8 @@ namespace test1pp
             }
 
             // Process the list of txt files found in the directory. 
-            string[] overWriteFiles = System.IO.Directory.GetFiles(mainpath, "EMAIL*.txt");
-            foreach (string currentFile in overWriteFiles)
+            string[] emailFiles = System.IO.Directory.GetFiles(mainpath, "EMAIL*.txt");
+            foreach (string currentFile in emailFiles)
             {
                 // Every value is reset for each file, so a key that a file leaves out falls back
                 // to its default and is not taken from the file before it.
